@@ -1,0 +1,196 @@
+// Stand-in for Risk of Rain 2's content (not the game's code): buff and survivor definitions, the game's own
+// buffs, content packs and providers, and the game's template prefabs loaded by path.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using EntityStates;
+using UnityEngine;
+
+namespace RoR2
+{
+    public enum BuffIndex { None = -1 }
+
+    public class BuffDef : ScriptableObject
+    {
+        public Color buffColor = Color.white;
+        public Sprite iconSprite;
+        public bool canStack, isDebuff;
+        public BuffIndex buffIndex { get; internal set; } = BuffIndex.None;
+    }
+
+    public class SurvivorDef : ScriptableObject
+    {
+        public GameObject bodyPrefab, displayPrefab;
+        public string displayNameToken, descriptionToken, outroFlavorToken, mainEndingEscapeFailureFlavorToken;
+        public Color primaryColor;
+        public float desiredSortPosition;
+    }
+
+    public static class RoR2Content
+    {
+        public static class Buffs
+        {
+            static int count;
+            public static readonly BuffDef Slow50 = Make("bdSlow50", true), Slow80 = Make("bdSlow80", true), HiddenInvincibility = Make("bdHiddenInvincibility", false), Immune = Make("bdImmune", false);
+
+            static BuffDef Make(string name, bool debuff)
+            {
+                var buff = ScriptableObject.CreateInstance<BuffDef>();
+                buff.name = name;
+                buff.isDebuff = debuff;
+                buff.buffIndex = (BuffIndex)count++;
+                return buff;
+            }
+        }
+    }
+
+    // The game's template prefabs by resource path, built once as prefab assets.
+    public static class LegacyResourcesAPI
+    {
+        static readonly Dictionary<string, GameObject> loaded = new Dictionary<string, GameObject>();
+
+        public static T Load<T>(string path) where T : UnityEngine.Object
+        {
+            if (!loaded.TryGetValue(path, out GameObject prefab))
+            {
+                prefab = path switch
+                {
+                    "Prefabs/CharacterBodies/CommandoBody" => Commando(),
+                    "Prefabs/Effects/Tracers/TracerCommandoDefault" => StandIn.Engine.NewAsset("TracerCommandoDefault"),
+                    "Prefabs/Effects/ImpactEffects/HitsparkCommando" => StandIn.Engine.NewAsset("HitsparkCommando"),
+                    _ => null
+                };
+                if (prefab) loaded[path] = prefab;
+            }
+            return prefab as T;
+        }
+
+        static GameObject Child(GameObject parent, string name)
+        {
+            GameObject child = StandIn.Engine.NewAsset(name);
+            child.transform.SetParent(parent.transform, false);
+            return child;
+        }
+
+        static GameObject Commando()
+        {
+            GameObject root = StandIn.Engine.NewAsset("CommandoBody");
+            var body = root.AddComponent<CharacterBody>();
+            body.baseNameToken = "COMMANDO_BODY_NAME"; body.subtitleNameToken = "COMMANDO_BODY_SUBTITLE";
+            body.baseMaxHealth = 110; body.levelMaxHealth = 33; body.baseRegen = 1; body.levelRegen = .2f;
+            body.baseDamage = 12; body.levelDamage = 2.4f; body.baseMoveSpeed = 7; body.baseAttackSpeed = 1;
+            var health = root.AddComponent<HealthComponent>();
+            root.AddComponent<TeamComponent>();
+            root.AddComponent<InputBankTest>();
+            root.AddComponent<CharacterMotor>();
+            var skills = root.AddComponent<SkillLocator>();
+            skills.primary = root.AddComponent<GenericSkill>(); skills.primary.skillName = "FirePistol";
+            skills.secondary = root.AddComponent<GenericSkill>(); skills.secondary.skillName = "FireFMJ";
+            skills.utility = root.AddComponent<GenericSkill>(); skills.utility.skillName = "Roll";
+            skills.special = root.AddComponent<GenericSkill>(); skills.special.skillName = "Barrage";
+            var bodyMachine = root.AddComponent<EntityStateMachine>();
+            bodyMachine.customName = "Body"; bodyMachine.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
+            var weaponMachine = root.AddComponent<EntityStateMachine>();
+            weaponMachine.customName = "Weapon"; weaponMachine.mainStateType = new SerializableEntityStateType(typeof(EntityState));
+
+            GameObject model = Child(root, "mdlCommandoDualies");
+            root.AddComponent<ModelLocator>().modelTransform = model.transform;
+            var group = model.AddComponent<HurtBoxGroup>();
+            GameObject hurtObject = Child(model, "HurtBox");
+            hurtObject.layer = LayerIndex.entityPrecise.intVal;
+            var capsule = hurtObject.AddComponent<CapsuleCollider>();
+            capsule.center = Vector3.up; capsule.radius = .5f; capsule.height = 2f; capsule.isTrigger = true;
+            var hurtBox = hurtObject.AddComponent<HurtBox>();
+            hurtBox.healthComponent = health; hurtBox.hurtBoxGroup = group;
+            group.hurtBoxes = new[] { hurtBox }; group.mainHurtBox = body.mainHurtBox = hurtBox;
+
+            Shader shader = Shader.Create("Hopoo Games/Deferred/Standard", new Dictionary<string, float> { ["_EmPower"] = 1f }, "_MainTex", "_Color", "_NormalTex", "_EmColor");
+            var material = new Material(shader) { name = "matCommandoDualies" };
+            GameObject mesh = Child(model, "CommandoMesh");
+            var renderer = mesh.AddComponent<SkinnedMeshRenderer>();
+            renderer.sharedMaterials = new[] { material };
+            renderer.rootBone = model.transform; renderer.bones = new[] { model.transform };
+            model.AddComponent<CharacterModel>().baseRendererInfos = new[] { new CharacterModel.RendererInfo { renderer = renderer, defaultMaterial = material } };
+            model.AddComponent<ChildLocator>();
+            model.AddComponent<ModelSkinController>();
+            return root;
+        }
+    }
+}
+
+namespace RoR2.ContentManagement
+{
+    public class NamedAssetCollection<TAsset> : IEnumerable<TAsset>
+    {
+        readonly List<TAsset> assets = new List<TAsset>();
+        internal NamedAssetCollection() { }
+        internal TAsset this[int index] => index >= 0 && index < assets.Count ? assets[index] : default;
+        public void Add(TAsset[] newAssets) { foreach (TAsset asset in newAssets) if (!assets.Contains(asset)) assets.Add(asset); }
+        public IEnumerator<TAsset> GetEnumerator() => assets.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class ContentPack
+    {
+        public string identifier { get; internal set; }
+        public readonly NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
+        public readonly NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
+        public readonly NamedAssetCollection<Skills.SkillDef> skillDefs = new NamedAssetCollection<Skills.SkillDef>();
+        public readonly NamedAssetCollection<Skills.SkillFamily> skillFamilies = new NamedAssetCollection<Skills.SkillFamily>();
+        public readonly NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>();
+        public readonly NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
+
+        public static void Copy(ContentPack src, ContentPack dest)
+        {
+            dest.identifier = src.identifier;
+            AddAll(src, dest);
+        }
+
+        internal static void AddAll(ContentPack src, ContentPack dest)
+        {
+            dest.bodyPrefabs.Add(src.bodyPrefabs.ToArray());
+            dest.survivorDefs.Add(src.survivorDefs.ToArray());
+            dest.skillDefs.Add(src.skillDefs.ToArray());
+            dest.skillFamilies.Add(src.skillFamilies.ToArray());
+            dest.buffDefs.Add(src.buffDefs.ToArray());
+            dest.entityStateTypes.Add(src.entityStateTypes.ToArray());
+        }
+    }
+
+    public interface IContentPackProvider
+    {
+        string identifier { get; }
+        IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args);
+        IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args);
+        IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
+    }
+
+    public class LoadStaticContentAsyncArgs
+    {
+        internal float progress;
+        public void ReportProgress(float progress) => this.progress = progress;
+    }
+
+    public class GetContentPackAsyncArgs
+    {
+        internal float progress;
+        public readonly ContentPack output = new ContentPack();
+        public void ReportProgress(float progress) => this.progress = progress;
+    }
+
+    public class FinalizeAsyncArgs
+    {
+        internal float progress;
+        public void ReportProgress(float progress) => this.progress = progress;
+    }
+
+    public static class ContentManager
+    {
+        public delegate void AddContentPackProviderDelegate(IContentPackProvider contentPackProvider);
+        public delegate void CollectContentPackProvidersDelegate(AddContentPackProviderDelegate addContentPackProvider);
+
+        public static event CollectContentPackProvidersDelegate collectContentPackProviders;
+        internal static void Collect(AddContentPackProviderDelegate add) => collectContentPackProviders?.Invoke(add);
+    }
+}
