@@ -2,8 +2,6 @@
 // body's parts (motor, input bank, team, model, hurtboxes), masters and the game's layers.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
-using RoR2.Skills;
 using UnityEngine;
 
 namespace RoR2
@@ -32,7 +30,6 @@ namespace RoR2
         public CharacterMaster master { get; internal set; }
         public bool hasEffectiveAuthority { get; set; } = true;
         public float maxHealth { get; private set; }
-        public float regen { get; private set; }
         public float damage { get; private set; }
         public float armor { get; private set; }
         public float attackSpeed { get; private set; }
@@ -57,7 +54,6 @@ namespace RoR2
         {
             float levels = level - 1f;
             maxHealth = baseMaxHealth + levelMaxHealth * levels;
-            regen = baseRegen + levelRegen * levels;
             damage = baseDamage + levelDamage * levels;
             armor = baseArmor + levelArmor * levels;
             attackSpeed = baseAttackSpeed;
@@ -74,7 +70,7 @@ namespace RoR2
         readonly Dictionary<BuffIndex, int> buffs = new Dictionary<BuffIndex, int>();
         readonly List<(BuffIndex buff, float left)> timed = new List<(BuffIndex, float)>();
 
-        public int GetBuffCount(BuffIndex buffType) => buffs.TryGetValue(buffType, out int count) ? count : 0;
+        internal int GetBuffCount(BuffIndex buffType) => buffs.TryGetValue(buffType, out int count) ? count : 0;
         public int GetBuffCount(BuffDef buffDef) => buffDef ? GetBuffCount(buffDef.buffIndex) : 0;
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
         public void AddBuff(BuffDef buffDef) { if (buffDef) SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef.buffIndex) + 1); }

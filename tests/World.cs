@@ -1,0 +1,41 @@
+// The one game world the tests share: the plugin starts once per test run (its loaders keep
+// static state), through the example's host, with a stored config written first.
+using System.IO;
+using RoR2;
+using UnityEngine;
+using Wish.Quarezo;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class World
+{
+    static Host host;
+
+    public static Host Host
+    {
+        get
+        {
+            if (host != null) return host;
+            Directory.CreateDirectory("BepInEx/config");
+            File.WriteAllText("BepInEx/config/" + QuarezoPlugin.Guid + ".cfg",
+                "[Visuals]\nBatteryFanHorizontalAngle = 50\n[Balance]\nReanimationCooldown = 240\n[Audio]\nAbilityVoiceVolume = 0.5\n");
+            return host = Host.Start(TextWriter.Null);
+        }
+    }
+
+    /// <summary>A new stage: a fresh body at full health, no monsters, input released, revive ready.</summary>
+    public static CharacterBody Fresh()
+    {
+        Host h = Host;
+        foreach (string line in new[] { "aim 0 0 1", "move 0 0", "sprint off", "stage" }) h.Execute(line);
+        h.Master.GetComponent<QuarezoRunMemory>().reviveReadyAt = 0f;
+        return h.Body;
+    }
+
+    public static CharacterBody Enemy(float x, float z)
+    {
+        Host.Execute("enemy " + x.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + z.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        return Host.Monsters[Host.Monsters.Count - 1];
+    }
+}
