@@ -150,7 +150,7 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             if (direction.sqrMagnitude == 0f) return hits;
             direction = direction.normalized;
-            foreach (GameObject go in StandIn.Engine.Live.ToList())
+            foreach (GameObject go in StandIn.Engine.Live)
             {
                 if (!go.activeInHierarchy || (layerMask & 1 << go.layer) == 0) continue;
                 foreach (Collider c in go.GetComponents<Collider>())
