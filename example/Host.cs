@@ -110,7 +110,7 @@ public sealed class Host
                 InputBankTest input = body.inputBank;
                 input.aimDirection = aim.normalized;
                 input.moveVector = move;
-                body.isSprinting = sprint && move.sqrMagnitude > 0f;
+                input.sprint.PushState(sprint);
                 input.skill1.PushState(held[0] > 0); input.skill2.PushState(held[1] > 0);
                 input.skill3.PushState(held[2] > 0); input.skill4.PushState(held[3] > 0);
             }

@@ -75,12 +75,12 @@ namespace RoR2
         public void TakeDamage(DamageInfo damageInfo)
         {
             if (!alive || godMode) return;
-            if (body && (body.HasBuff(RoR2Content.Buffs.HiddenInvincibility) || body.HasBuff(RoR2Content.Buffs.Immune))) damageInfo.rejected = true;
             foreach (var receiver in receivers.ToArray())
             {
                 if (damageInfo.rejected) break;
                 receiver.OnIncomingDamageServer(damageInfo);
             }
+            if (body && (body.HasBuff(RoR2Content.Buffs.HiddenInvincibility) || body.HasBuff(RoR2Content.Buffs.Immune))) damageInfo.rejected = true;
             if (damageInfo.rejected) return;
 
             DamageType type = damageInfo.damageType.damageType;
