@@ -301,8 +301,9 @@ namespace UnityEngine
     public static class Application
     {
         public static event Action quitting;
-        public static bool isBatchMode => false;
-        public static bool isFocused => true;
+        // The host sets these: a window in the background is not focused; a run started with -batchmode is in batch mode.
+        public static bool isBatchMode { get; internal set; }
+        public static bool isFocused { get; internal set; } = true;
         internal static void RaiseQuitting() => quitting?.Invoke();
     }
 }
