@@ -84,7 +84,7 @@ namespace RoR2
             if (damageInfo.rejected) return;
 
             DamageType type = damageInfo.damageType.damageType;
-            float damage = damageInfo.damage * (damageInfo.crit ? 2f : 1f);
+            float damage = damageInfo.damage;
             if ((type & DamageType.BypassArmor) == 0 && body)
                 damage *= body.armor >= 0f ? 100f / (100f + body.armor) : 2f - 100f / (100f - body.armor);
             float left = damage;
