@@ -31,7 +31,7 @@ namespace UnityEngine.AddressableAssets
                         ["_DisableRemapOn"] = 0, ["_CloudsOn"] = 0, ["_VertexColorOn"] = 0, ["_VertexAlphaOn"] = 0, ["_SrcBlend"] = 5, ["_DstBlend"] = 1,
                         ["_ZWrite"] = 0, ["_Cull"] = 0, ["_Boost"] = 1, ["_AlphaBoost"] = 1, ["_AlphaBias"] = 0, ["_InvFade"] = 2,
                     };
-                    glow = new Material(Shader.Create("Hopoo Games/FX/Cloud Remap", floats, "_TintColor", "_MainTex", "_RemapTex")) { name = "matGlow1Soft" };
+                    glow = new Material(Shader.Create("Game/FX/Glow", floats, "_TintColor", "_MainTex", "_RemapTex")) { name = "matGlow1Soft" };
                 }
                 asset = glow;
             }

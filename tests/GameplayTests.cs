@@ -1,5 +1,5 @@
 // Jobs 5–11 (issue 4) through the host: keys, frames, hits. Quarezo: 200 health, 20 armor (a hit of
-// X deals X/1.2), damage 12; a monster: 110 health, no armor. Crits are switched off where the
+// X deals X/1.2), damage 12; a monster: 100 health, no armor. Crits are switched off where the
 // numbers must be exact.
 using System;
 using System.Collections.Generic;
@@ -28,7 +28,7 @@ public class GameplayTests
         Do("press primary 1");
         int shots = 24 - q.skillLocator.primary.stock;
         Assert.InRange(shots, 4, 6);
-        Assert.Equal(110f - shots * 10.8f, Hp(monster), 2);
+        Assert.Equal(100f - shots * 10.8f, Hp(monster), 2);
         Made("particles/weapon_fx/frank/frank_muzzle_flash.vpcf");
         Made("particles/weapon_fx/frank/frank_tracer.vpcf");
         Made("particles/weapon_fx/frank/frank_tracer_impact.vpcf");
@@ -69,11 +69,11 @@ public class GameplayTests
         CharacterBody monster = World.Enemy(0, 10);
         Do("press secondary", "wait 0.6");
         Assert.Equal(1, q.skillLocator.secondary.stock);
-        Assert.Equal(110f, Hp(monster));
+        Assert.Equal(100f, Hp(monster));
         Do("hurt 60", "press secondary", "wait 0.3");
-        Assert.Equal(110f, Hp(monster));
+        Assert.Equal(100f, Hp(monster));
         Do("wait 0.1");
-        Assert.Equal(110f - 72f, Hp(monster), 2);
+        Assert.Equal(100f - 72f, Hp(monster), 2);
         Assert.True(monster.HasBuff(RoR2Content.Buffs.Slow50));
         Assert.Equal(150f + 50f * .15f, Hp(q), 2);
         Assert.Equal(0, Stacks(q, QuarezoPlugin.Charge));
@@ -99,8 +99,8 @@ public class GameplayTests
             CharacterBody[] hit = { World.Enemy(0, 5), World.Enemy(2, 8), World.Enemy(-2, 8), World.Enemy(7, 10) };
             CharacterBody[] missed = { World.Enemy(9, 10), World.Enemy(-3, 28), World.Enemy(0, 20) };
             Do("hurt 60", "press secondary", "wait 0.5");
-            Assert.All(hit, m => Assert.Equal(38f, Hp(m), 2));
-            Assert.All(missed, m => Assert.Equal(110f, Hp(m)));
+            Assert.All(hit, m => Assert.Equal(28f, Hp(m), 2));
+            Assert.All(missed, m => Assert.Equal(100f, Hp(m)));
             Assert.Equal(200f - 50f * .85f * .85f * .85f, Hp(q), 2);
         }
         finally { UnityEngine.Object.DestroyImmediate(wall); }
@@ -134,9 +134,9 @@ public class GameplayTests
         Do("press special", "wait 1");
         Assert.True(q.HasBuff(QuarezoPlugin.Aura));
         Assert.InRange(200f - Hp(q), 3f - .01f, 3.75f + .01f);
-        Assert.InRange(110f - Hp(near), 4 * 3.6f, 5 * 3.8f);
+        Assert.InRange(100f - Hp(near), 4 * 3.6f, 5 * 3.8f);
         Assert.True(near.HasBuff(RoR2Content.Buffs.Slow50));
-        Assert.Equal(110f, Hp(far));
+        Assert.Equal(100f, Hp(far));
         Assert.Equal(1, Stacks(q, QuarezoPlugin.Charge));
         Made("frank_painaura_aura");
         Made("frank_painaura_aura_debuff");
@@ -215,7 +215,7 @@ public class GameplayTests
         Assert.Equal(100f, Hp(q));
         Assert.Equal(1000f - 144f, Hp(near), 2);
         Assert.IsType<EntityStates.StunState>(near.GetComponents<EntityStateMachine>().First(m => m.customName == "Body").state);
-        Assert.Equal(110f, Hp(far));
+        Assert.Equal(100f, Hp(far));
         Assert.True(q.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
         Do("wait 1.1");
         Assert.False(q.HasBuff(RoR2Content.Buffs.HiddenInvincibility));

@@ -77,24 +77,24 @@ namespace RoR2
         {
             GameObject root = StandIn.Engine.NewAsset("CommandoBody");
             var body = root.AddComponent<CharacterBody>();
-            body.baseNameToken = "COMMANDO_BODY_NAME"; body.subtitleNameToken = "COMMANDO_BODY_SUBTITLE";
-            body.baseMaxHealth = 110; body.levelMaxHealth = 33; body.baseRegen = 1; body.levelRegen = .2f;
-            body.baseDamage = 12; body.levelDamage = 2.4f; body.baseMoveSpeed = 7; body.baseAttackSpeed = 1;
+            body.baseNameToken = "TEMPLATE_BODY_NAME"; body.subtitleNameToken = "TEMPLATE_BODY_SUBTITLE";
+            body.baseMaxHealth = 100; body.levelMaxHealth = 30; body.baseRegen = 1; body.levelRegen = .2f;
+            body.baseDamage = 12; body.levelDamage = 2f; body.baseMoveSpeed = 7; body.baseAttackSpeed = 1;
             var health = root.AddComponent<HealthComponent>();
             root.AddComponent<TeamComponent>();
             root.AddComponent<InputBankTest>();
             root.AddComponent<CharacterMotor>();
             var skills = root.AddComponent<SkillLocator>();
-            skills.primary = root.AddComponent<GenericSkill>(); skills.primary.skillName = "FirePistol";
-            skills.secondary = root.AddComponent<GenericSkill>(); skills.secondary.skillName = "FireFMJ";
-            skills.utility = root.AddComponent<GenericSkill>(); skills.utility.skillName = "Roll";
-            skills.special = root.AddComponent<GenericSkill>(); skills.special.skillName = "Barrage";
+            skills.primary = root.AddComponent<GenericSkill>(); skills.primary.skillName = "Primary";
+            skills.secondary = root.AddComponent<GenericSkill>(); skills.secondary.skillName = "Secondary";
+            skills.utility = root.AddComponent<GenericSkill>(); skills.utility.skillName = "Utility";
+            skills.special = root.AddComponent<GenericSkill>(); skills.special.skillName = "Special";
             var bodyMachine = root.AddComponent<EntityStateMachine>();
             bodyMachine.customName = "Body"; bodyMachine.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
             var weaponMachine = root.AddComponent<EntityStateMachine>();
             weaponMachine.customName = "Weapon"; weaponMachine.mainStateType = new SerializableEntityStateType(typeof(EntityState));
 
-            GameObject model = Child(root, "mdlCommandoDualies");
+            GameObject model = Child(root, "mdlTemplateBody");
             root.AddComponent<ModelLocator>().modelTransform = model.transform;
             var group = model.AddComponent<HurtBoxGroup>();
             GameObject hurtObject = Child(model, "HurtBox");
@@ -105,9 +105,9 @@ namespace RoR2
             hurtBox.healthComponent = health; hurtBox.hurtBoxGroup = group;
             group.hurtBoxes = new[] { hurtBox }; group.mainHurtBox = body.mainHurtBox = hurtBox;
 
-            Shader shader = Shader.Create("Hopoo Games/Deferred/Standard", new Dictionary<string, float> { ["_EmPower"] = 1f }, "_MainTex", "_Color", "_NormalTex", "_EmColor");
-            var material = new Material(shader) { name = "matCommandoDualies" };
-            GameObject mesh = Child(model, "CommandoMesh");
+            Shader shader = Shader.Create("Game/Standard", new Dictionary<string, float> { ["_EmPower"] = 1f }, "_MainTex", "_Color", "_NormalTex", "_EmColor");
+            var material = new Material(shader) { name = "matTemplateBody" };
+            GameObject mesh = Child(model, "TemplateBodyMesh");
             var renderer = mesh.AddComponent<SkinnedMeshRenderer>();
             renderer.sharedMaterials = new[] { material };
             renderer.rootBone = model.transform; renderer.bones = new[] { model.transform };
