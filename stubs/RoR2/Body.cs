@@ -227,7 +227,7 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => 1 << intVal;
-        public static readonly LayerIndex defaultLayer = new LayerIndex { intVal = 0 }, world = new LayerIndex { intVal = 11 }, entityPrecise = new LayerIndex { intVal = 22 };
+        public static readonly LayerIndex defaultLayer = new LayerIndex { intVal = 0 }, world = new LayerIndex { intVal = 8 }, entityPrecise = new LayerIndex { intVal = 9 };
 
         public static class CommonMasks
         {

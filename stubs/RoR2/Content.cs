@@ -32,7 +32,7 @@ namespace RoR2
         public static class Buffs
         {
             static int count;
-            public static readonly BuffDef Slow50 = Make("bdSlow50", true), Slow80 = Make("bdSlow80", true), HiddenInvincibility = Make("bdHiddenInvincibility", false), Immune = Make("bdImmune", false);
+            public static readonly BuffDef Slow50 = Make("Slow50", true), Slow80 = Make("Slow80", true), HiddenInvincibility = Make("HiddenInvincibility", false), Immune = Make("Immune", false);
 
             static BuffDef Make(string name, bool debuff)
             {
