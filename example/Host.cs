@@ -60,7 +60,7 @@ public sealed class Host
             Out.WriteLine("lobby: skill " + Text(skill.skillDef.skillNameToken) + ": " + Text(skill.skillDef.skillDescriptionToken));
         Out.WriteLine("lobby: passive " + Text(locator.passiveSkill.skillNameToken) + ": " + Text(locator.passiveSkill.skillDescriptionToken));
         var icon = UnityEngine.Object.FindObjectsOfType<SurvivorIconController>().FirstOrDefault();
-        Out.WriteLine("lobby: display " + Display.name + ", portrait " + (icon && icon.survivorIcon.texture ? icon.survivorIcon.texture.name + " " + icon.survivorIcon.texture.width + "x" + icon.survivorIcon.texture.height : "not set"));
+        Out.WriteLine("lobby: display " + Display.name + " (" + Display.GetComponent<QuarezoVisual>().Status + "), portrait " + (icon && icon.survivorIcon.texture ? "set, " + icon.survivorIcon.texture.width + "x" + icon.survivorIcon.texture.height : "not set"));
         Game.StartRun("stage" + stage);
         Master = Game.SpawnPlayer(Survivor.bodyPrefab, Vector3.zero);
         Engine.Frame();
