@@ -87,8 +87,9 @@ public sealed class Host
             case "press":
                 int slot = Array.IndexOf(SkillNames, a[1]);
                 if (slot < 0) return false;
-                held[slot] = a.Length > 2 ? Math.Max(1, (int)Math.Round(F(a[2]) * 60f)) : 1;
-                Wait(a.Length > 2 ? F(a[2]) : 1f / 60f);
+                float seconds = a.Length > 2 ? F(a[2]) : 1f / 60f;
+                held[slot] = Math.Max(1, (int)Math.Round(seconds * 60f));
+                Wait(seconds);
                 break;
             case "wait": Wait(F(a[1])); break;
             case "hurt": Hurt(F(a[1])); break;
@@ -148,8 +149,8 @@ public sealed class Host
         foreach (CharacterBody monster in Monsters.Where(m => m))
             Out.WriteLine("monster at " + V(monster.transform.position) + ": health " + N(monster.healthComponent.health) + " alive " + monster.healthComponent.alive + " buffs: " + Buffs(monster));
         foreach (string box in GUI.Boxes) Out.WriteLine("hud: " + box.Replace("\n", " / "));
-        Transform fill = HUD.readOnlyInstanceList.SelectMany(hud => hud.skillIcons).Select(i => i.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "QuarezoBatteryIconFill")).FirstOrDefault(t => t);
-        if (fill) Out.WriteLine("battery icon: fill " + N(fill.GetComponent<UnityEngine.UI.Image>().fillAmount) + " shown " + fill.GetComponent<UnityEngine.UI.Image>().enabled);
+        UnityEngine.UI.Image fill = HUD.readOnlyInstanceList.SelectMany(hud => hud.skillIcons).SelectMany(i => i.GetComponentsInChildren<UnityEngine.UI.Image>(true)).FirstOrDefault(image => image.name == "QuarezoBatteryIconFill");
+        if (fill) Out.WriteLine("battery icon: fill " + N(fill.fillAmount) + " shown " + fill.enabled);
         Out.WriteLine("draws: " + Names(Graphics.Calls.GroupBy(c => c.material ? c.material.name : "none").Select(g => g.Key + " x" + g.Count())));
         Out.WriteLine("made: " + Names(Engine.Created.Where(g => g).GroupBy(g => g.name).Select(g => g.Key + " x" + g.Count())));
         Engine.Created.Clear();

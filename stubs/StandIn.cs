@@ -30,7 +30,6 @@ namespace StandIn
         public static IEnumerable<GameObject> Live => live.ToArray();
 
         internal static string scene = "main";
-        internal static int nextId;
         static readonly List<GameObject> live = new List<GameObject>();
         static readonly List<Component> receivers = new List<Component>(); // sorted by execution order, then creation
         static readonly List<Object> pending = new List<Object>();
@@ -45,7 +44,6 @@ namespace StandIn
             frames++;
             Time.now = frames / 60.0; Time.delta = Step;
             Graphics.BeginFrame();
-            RunStarts();
             while ((fixedSteps + 1) / 60.0 <= Time.now + 1e-9)
             {
                 fixedSteps++; Time.fixedNow = fixedSteps / 60.0; Time.inFixed = true;
@@ -122,7 +120,9 @@ namespace StandIn
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
 
-        static bool Enabled(Component c) => !(c is Behaviour b) || b.enabledFlag;
+        internal static bool Enabled(Component c) => !(c is Behaviour b) || b.enabledFlag;
+
+        static void SendDisable(Component c) { if (c.awoken && Enabled(c) && c.go.activeInHierarchy) Send(c, "OnDisable"); }
 
         static bool Eligible(Component c) =>
             !c.destroyed && c.awoken && !c.go.asset && Enabled(c) && c.go.activeInHierarchy;
@@ -171,8 +171,7 @@ namespace StandIn
                     if (isLive)
                     {
                         foreach (var n in nodes)
-                            foreach (var c in n.components.ToArray())
-                                if (c.awoken && Enabled(c) && n.activeInHierarchy) Send(c, "OnDisable");
+                            foreach (var c in n.components.ToArray()) SendDisable(c);
                         foreach (var n in nodes)
                             foreach (var c in n.components.ToArray())
                                 if (c.awoken) Send(c, "OnDestroy");
@@ -187,7 +186,7 @@ namespace StandIn
                 case Component comp:
                     if (!comp.go.asset)
                     {
-                        if (comp.awoken && Enabled(comp) && comp.go.activeInHierarchy) Send(comp, "OnDisable");
+                        SendDisable(comp);
                         if (comp.awoken) Send(comp, "OnDestroy");
                     }
                     comp.go.components.Remove(comp); comp.destroyed = true; receivers.Remove(comp);
@@ -207,7 +206,7 @@ namespace StandIn
             if (original is GameObject g) return (T)(Object)CopyTree(g, parent, asAsset, out _);
             if (original is Component c) { CopyTree(c.go, parent, asAsset, out var map); return (T)map[c]; }
             var o = original.CloneObject();
-            o.destroyed = false; o.name = original.name + "(Clone)";
+            o.name = original.name + "(Clone)";
             return (T)o;
         }
 

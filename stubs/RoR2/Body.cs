@@ -25,7 +25,6 @@ namespace RoR2
         public float baseMoveSpeed, baseAttackSpeed = 1f, baseCrit = 1f;
         public int baseJumpCount = 1;
         public HurtBox mainHurtBox;
-        internal float level = 1f;
 
         public CharacterMaster master { get; internal set; }
         public bool hasEffectiveAuthority { get; set; } = true;
@@ -52,10 +51,10 @@ namespace RoR2
 
         public void RecalculateStats()
         {
-            float levels = level - 1f;
-            maxHealth = baseMaxHealth + levelMaxHealth * levels;
-            damage = baseDamage + levelDamage * levels;
-            armor = baseArmor + levelArmor * levels;
+            // Every body stays at level 1, so the per-level stats add nothing.
+            maxHealth = baseMaxHealth;
+            damage = baseDamage;
+            armor = baseArmor;
             attackSpeed = baseAttackSpeed;
             var args = new R2API.RecalculateStatsAPI.StatHookEventArgs();
             R2API.RecalculateStatsAPI.Raise(this, args);

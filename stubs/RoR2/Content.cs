@@ -168,21 +168,18 @@ namespace RoR2.ContentManagement
 
     public class LoadStaticContentAsyncArgs
     {
-        internal float progress;
-        public void ReportProgress(float progress) => this.progress = progress;
+        public void ReportProgress(float progress) { }
     }
 
     public class GetContentPackAsyncArgs
     {
-        internal float progress;
         public readonly ContentPack output = new ContentPack();
-        public void ReportProgress(float progress) => this.progress = progress;
+        public void ReportProgress(float progress) { }
     }
 
     public class FinalizeAsyncArgs
     {
-        internal float progress;
-        public void ReportProgress(float progress) => this.progress = progress;
+        public void ReportProgress(float progress) { }
     }
 
     public static class ContentManager

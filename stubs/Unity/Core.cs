@@ -70,7 +70,7 @@ namespace UnityEngine
 
         internal void Attach(Component c)
         {
-            c.go = this; c.id = Engine.nextId++;
+            c.go = this;
             components.Add(c);
         }
 
@@ -95,7 +95,7 @@ namespace UnityEngine
             var old = transform;
             if (type.IsInstanceOfType(old)) return old;
             var t = (Transform)Activator.CreateInstance(type, true);
-            t.go = this; t.id = old.id;
+            t.go = this;
             t.localPosition = old.localPosition; t.localRotation = old.localRotation; t.localScale = old.localScale;
             t.parentT = old.parentT;
             if (t.parentT != null) t.parentT.children[t.parentT.children.IndexOf(old)] = t;
@@ -118,7 +118,7 @@ namespace UnityEngine
                 if (nodes[i].activeInHierarchy == was[i]) continue;
                 foreach (var c in nodes[i].components.ToArray())
                     if (value) Engine.Activate(c);
-                    else if (c.awoken && (!(c is Behaviour b) || b.enabledFlag)) Engine.Send(c, "OnDisable");
+                    else if (c.awoken && Engine.Enabled(c)) Engine.Send(c, "OnDisable");
             }
         }
 
@@ -145,7 +145,6 @@ namespace UnityEngine
     public class Component : Object
     {
         internal GameObject go;
-        internal int id;
         internal bool awoken, started;
 
         public GameObject gameObject => go;
@@ -169,7 +168,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         internal bool enabledFlag = true;
-        internal bool isActiveAndEnabled => enabledFlag && !destroyed && go.activeInHierarchy;
 
         public bool enabled
         {

@@ -150,14 +150,10 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             if (direction.sqrMagnitude == 0f) return hits;
             direction = direction.normalized;
-            foreach (GameObject go in StandIn.Engine.Live)
-            {
-                if (!go.activeInHierarchy || (layerMask & 1 << go.layer) == 0) continue;
-                foreach (Collider c in go.GetComponents<Collider>())
-                    if (c.enabled && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore)
-                        && c.Intersect(origin, direction, out float distance, out Vector3 normal) && distance <= maxDistance)
-                        hits.Add(new RaycastHit { point = origin + direction * distance, normal = normal, distance = distance, collider = c });
-            }
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+                if ((layerMask & 1 << c.gameObject.layer) != 0 && c.enabled && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore)
+                    && c.Intersect(origin, direction, out float distance, out Vector3 normal) && distance <= maxDistance)
+                    hits.Add(new RaycastHit { point = origin + direction * distance, normal = normal, distance = distance, collider = c });
             return hits;
         }
 

@@ -174,8 +174,7 @@ namespace UnityEngine
 
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public bool HasProperty(string name) => shaderValue && shaderValue.Has(name);
-        public float GetFloat(string name) =>
-            floats.TryGetValue(name, out float v) ? v : shaderValue && shaderValue.floats.TryGetValue(name, out v) ? v : 0f;
+        public float GetFloat(string name) => floats.TryGetValue(name, out float v) ? v : 0f;
         public void SetFloat(string name, float value) => floats[name] = value;
         public void SetColor(string name, Color value) => colors[name] = value;
         public void SetVector(string name, Vector4 value) => vectors[name] = value;
@@ -329,7 +328,7 @@ namespace UnityEngine
         public bool orthographic;
         public DepthTextureMode depthTextureMode;
 
-        static List<Camera> Active() => StandIn.Engine.Live.SelectMany(g => g.GetComponents<Camera>()).Where(c => c.isActiveAndEnabled).ToList();
+        static List<Camera> Active() => FindObjectsOfType<Camera>().Where(c => c.enabled).ToList();
         public static Camera main => Active().FirstOrDefault();
         internal static void PreCullAll() { foreach (Camera c in Active()) onPreCull?.Invoke(c); }
 
