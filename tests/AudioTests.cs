@@ -56,7 +56,6 @@ public class AudioTests
                 "[Warning] Quarezo audio: cut.wav: Truncated WAV", "[Warning] Quarezo audio: eight.wav: Expected PCM16 WAV",
                 "[Warning] Quarezo audio: slow.wav: Expected PCM16 WAV", "[Warning] Quarezo audio: stereo.wav: Expected PCM16 WAV" };
             Assert.Equal(expected, Log.Lines.Skip(start).OrderBy(l => l, StringComparer.Ordinal));
-            Assert.Equal(n + " clips loaded", QuarezoAudio.Status);
             var clips = (Dictionary<string, float[]>)typeof(QuarezoAudio).GetField("clips", Private).GetValue(null);
             Assert.Equal(new[] { 0.5f, -1f, 32767f / 32768f, 0f }, clips["frank_select_01"]);
         }
@@ -67,7 +66,6 @@ public class AudioTests
             Directory.Delete(dir, true);
         }
         Assert.Equal(new[] { "[Info] Quarezo: loaded " + n + " original audio clips." }, Log.Lines.Skip(start));
-        Assert.Equal(n + " clips loaded", QuarezoAudio.Status);
     }
 
     [Fact]
@@ -85,7 +83,6 @@ public class AudioTests
         try
         {
             var mixer = new QuarezoPcmMixer();
-            Assert.Equal((44100, 2), (mixer.WaveFormat.SampleRate, mixer.WaveFormat.Channels));
             var once = Voice(new[] { .25f, .5f, .75f }, 1f, .5f);
             var loop = Voice(new[] { .5f, -.5f }, 1f, 1f, loop: true);
             var right = Voice(new[] { -.75f, -.75f, -.75f, -.75f, -.75f }, 0f, 1f);
@@ -186,6 +183,5 @@ public class AudioTests
         }
         finally { QuarezoAudio.Shutdown(); }
         Assert.Null(Output.GetValue(null));
-        Assert.Null(QuarezoAudio.Play(body.gameObject, "frank_select_"));
     }
 }

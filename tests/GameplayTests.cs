@@ -1,6 +1,5 @@
 // Jobs 5–11 (issue 4) through the host: keys, frames, hits. Quarezo: 200 health, 20 armor (a hit of
-// X deals X/1.2), damage 12; a monster: 100 health, no armor. Crits are switched off where the
-// numbers must be exact.
+// X deals X/1.2), damage 12; a monster: 100 health, no armor.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,7 +13,7 @@ public class GameplayTests
 {
     static Host H => World.Host;
     static void Do(params string[] lines) { foreach (string line in lines) Assert.True(H.Execute(line), line); }
-    static CharacterBody Fresh() { CharacterBody body = World.Fresh(); body.baseCrit = 0f; Engine.Created.Clear(); return body; }
+    static CharacterBody Fresh() { CharacterBody body = World.Fresh(); Engine.Created.Clear(); return body; }
     static float Hp(CharacterBody body) => body.healthComponent.health;
     static int Stacks(CharacterBody body, BuffDef buff) => body.GetBuffCount(buff);
     static void Made(string name) => Assert.Contains(Engine.Created, g => g.name == "Quarezo original " + name);

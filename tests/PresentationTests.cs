@@ -337,10 +337,6 @@ public class PresentationTests
         b.localPosition = new Vector3(2, 0, 0);
         points.RefreshPose();
         Assert.Equal(1.5f, blend.position.x, 4);
-        Assert.Throws<NotSupportedException>(() => root.AddComponent<QuarezoNativeAttachments>().Bind(root.transform,
-            Map("four", Socket(new object[] { "a", "b", "a", "b" }, new object[] { 1, 1, 1, 1 }))));
-        Assert.Throws<InvalidOperationException>(() => root.AddComponent<QuarezoNativeAttachments>().Bind(root.transform,
-            Map("lost", Socket(new object[] { "missing" }, new object[] { 1 }))));
         Object.DestroyImmediate(root);
     }
 

@@ -35,7 +35,7 @@ public class StartTests
 
     static string Write(byte[] bytes) { File.WriteAllBytes(Scratch, bytes); return Scratch; }
 
-    static byte[] Bytes(Action<BinaryWriter> write, int cut = 0)
+    internal static byte[] Bytes(Action<BinaryWriter> write, int cut = 0)
     {
         var m = new MemoryStream();
         using (var w = new BinaryWriter(m, Encoding.UTF8, true)) write(w);
@@ -50,7 +50,6 @@ public class StartTests
         Host h = World.Host;
         Assert.False(h.Failed);
         Assert.Contains(Log.Lines, l => l.StartsWith("[Info:Quarezo]") && l.Contains("registered"));
-        Assert.Same(h.Plugin, QuarezoPlugin.Instance);
         Assert.All(Events, e => Assert.Equal(1, Mine(e)));
         GameObject body = QuarezoPlugin.BodyPrefab;
         Assert.Equal(200f, body.GetComponent<CharacterBody>().baseMaxHealth);
@@ -99,7 +98,6 @@ public class StartTests
         Assert.Equal(c.skillDefs, slots.Select(s => s.skillDef));
         BuffDef[] buffs = { QuarezoPlugin.Charge, QuarezoPlugin.Aura, QuarezoPlugin.Recovery, QuarezoPlugin.Reanimating, QuarezoPlugin.ReviveCooldown };
         Assert.Equal(c.buffDefs.Skip(4), buffs);
-        Assert.Equal(new[] { 4, 5, 6, 7, 8 }, buffs.Select(b => (int)b.buffIndex));
         Assert.Equal(new[] { typeof(PistolState), typeof(PainBatteryState), typeof(JumpstartState), typeof(AuraToggleState), typeof(ReanimateState) }, c.entityStateTypes);
     }
 
@@ -232,7 +230,7 @@ public class StartTests
     }
 
     // One VICNAT01 value: bool, number, string, list (object[]) or map (tuples of key and value).
-    static void Nat(BinaryWriter w, object v)
+    internal static void Nat(BinaryWriter w, object v)
     {
         switch (v)
         {

@@ -10,17 +10,15 @@ using Xunit;
 
 static class World
 {
-    static Host host;
-
     public static Host Host
     {
         get
         {
-            if (host != null) return host;
+            if (Host.Instance != null) return Host.Instance;
             Directory.CreateDirectory("BepInEx/config");
             File.WriteAllText("BepInEx/config/" + QuarezoPlugin.Guid + ".cfg",
                 "[Visuals]\nBatteryFanHorizontalAngle = 50\n[Balance]\nReanimationCooldown = 240\n[Audio]\nAbilityVoiceVolume = 0.5\n");
-            return host = Host.Start(TextWriter.Null);
+            return Host.Start(TextWriter.Null);
         }
     }
 
