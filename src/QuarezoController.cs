@@ -331,9 +331,9 @@ namespace Wish.Quarezo
                 // Mirrors armor scaling: 100 armor halves damage, -100 armor gives 1.5 times.
                 raw *= armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
             }
-            // Revive triggers only when the armor-adjusted hit would empty combined health plus
-            // barrier.
-            if ((info.damageType.damageType & DamageType.NonLethal) != 0 || raw < health.combinedHealth + health.barrier) return;
+            // Revive triggers only when the armor-adjusted hit would empty combined health, which
+            // includes barrier.
+            if ((info.damageType.damageType & DamageType.NonLethal) != 0 || raw < health.combinedHealth) return;
             // Rejecting the lethal hit is what keeps him alive; the cooldown starts at once, and
             // Reanimating makes later hits rejected too.
             info.rejected = true;

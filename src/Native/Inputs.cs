@@ -33,9 +33,9 @@ public sealed class Inputs {
             }
             case "PF_TYPE_PARTICLE_NUMBER":
                 // Spawn number applies while initializing and the current index otherwise, e.g.
-                // reversed with a count of 10, index 3 gives 7.
+                // reversed with a count of 10, index 3 gives 6.
                 value = p == null ? 0 : c.Initializing ? c.SpawnNumber : c.Index;
-                if (q.B("m_bReverseOrder")) value = c.Count - value;
+                if (q.B("m_bReverseOrder")) value = c.Count - 1 - value;
                 break;
             case "PF_TYPE_PARTICLE_NUMBER_NORMALIZED": value = p == null ? 0 : (float)c.Index / Math.Max(1, c.Count - 1); break;
             case "PF_TYPE_PARTICLE_NOISE": {

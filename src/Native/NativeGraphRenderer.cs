@@ -139,9 +139,9 @@ namespace Wish.Quarezo.Native
                     switch(orientation)
                     {
                         case"PARTICLE_ORIENTATION_SCREEN_ALIGNED":break;
-                        // The card turns about the source Z axis to face the camera: right is Z
-                        // crossed with the camera forward, and up is world up.
-                        case"PARTICLE_ORIENTATION_SCREEN_Z_ALIGNED":right=Direction(V3.Cross(new V3(0,0,1),SourceDirection(camera.transform.forward).Normalized));up=Vector3.up;break;
+                        // The card turns about the source Z axis to face the camera: right is the
+                        // camera forward crossed with Z, and up is world up.
+                        case"PARTICLE_ORIENTATION_SCREEN_Z_ALIGNED":right=Direction(V3.Cross(SourceDirection(camera.transform.forward).Normalized,new V3(0,0,1)));up=Vector3.up;break;
                         case"PARTICLE_ORIENTATION_WORLD_Z_ALIGNED":right=Vector3.right;up=Vector3.forward;break;
                         case"PARTICLE_ORIENTATION_ALIGN_TO_PARTICLE_NORMAL":
                         {
@@ -386,9 +386,8 @@ namespace Wish.Quarezo.Native
                 var axes=new[]{y*radius,right*radius,normal*height};
                 for(int i=0;i<3;i++)
                 {
-                    // The axes are passed through World, so with ownerSpace they also pick up the
-                    // owner's position; they are used as matrix columns.
-                    var column=World(axes[i]);
+                    // The axes are matrix columns, so they are directions in world units.
+                    var column=Direction(axes[i])*unit;
                     matrix.SetColumn(i,new Vector4(column.x,column.y,column.z,0));
                 }
                 var position=World(center);
@@ -552,7 +551,7 @@ namespace Wish.Quarezo.Native
             }
             if(pass.FirstId>=0&&pass.FirstId!=points[begin].Id)pass.VOffset+=pass.FirstLength;
             pass.FirstId=points[begin].Id;
-            pass.FirstLength=(points[end-1].V[0]-points[end-2].V[0]).Length;
+            pass.FirstLength=(points[begin+1].V[0]-points[begin].V[0]).Length;
             var vertices=new List<Vector3>();var uv=new List<Vector2>();
             var colors=new List<Color>();var triangles=new List<int>();
             float cumulative=pass.VOffset;

@@ -363,10 +363,9 @@ namespace Wish.Quarezo.Native {
 						// active for their group.
 						if (!outsideOne && !randomReposition) continue;
 						float distance = minimum > 0f && distanceSquared < minimumSquared ? minimum : maximum;
-						// With random repositioning, an in-range particle that is not at the
-						// centre is rewritten to (x, x, x) relative to the centre. A particle at
-						// the centre takes the random nudge instead.
-						if (randomReposition) value = distanceSquared <= 0f ? epsilon[lane] : new V3(value.X, value.X, value.X);
+						// With random repositioning, a particle at the centre takes the random
+						// nudge; the others keep their own offset.
+						if (randomReposition && distanceSquared <= 0f) value = epsilon[lane];
 						// A zero-length offset has no direction to scale, so that particle is
 						// skipped.
 						float length = value.Length; if (length <= 0f) continue;
@@ -420,10 +419,10 @@ namespace Wish.Quarezo.Native {
 					// When min equals max the ratio becomes a step function: 0 below the value, 1
 					// at or above it.
 					float ratio = minimum == maximum ? count < minimum ? 0 : 1 : Saturate((count - minimum) / (maximum - minimum));
-					float mapped = op.F("m_flOutputMin") + (op.F("m_flOutputMax", 1f) - op.F("m_flOutputMin")) * ratio;
 					// Bias reshapes the 0..1 ratio. For example, with bias 0.25 and ratio 0.5: 0.5
 					// / (0.5 * (4 - 2) + 1) = 0.25.
-					float bias = op.F("m_flRemapBias", 0.5f); if (bias != 0.5f) mapped = bias <= 0f ? 0 : bias >= 1f ? 1 : Saturate(mapped) / ((1f - Saturate(mapped)) * (1f / bias - 2f) + 1f);
+					float bias = op.F("m_flRemapBias", 0.5f); if (bias != 0.5f) ratio = bias <= 0f ? 0 : bias >= 1f ? 1 : ratio / ((1f - ratio) * (1f / bias - 2f) + 1f);
+					float mapped = op.F("m_flOutputMin") + (op.F("m_flOutputMax", 1f) - op.F("m_flOutputMin")) * ratio;
 					int field = op.I("m_nFieldOutput", 3);
 					p.S[field] = op.B("m_bScaleInitialRange", false) ? p.S[field] * mapped : Inputs.Set(mapped, p.S[field], p.S[field], c.Step, op.S("m_nSetMethod", "PARTICLE_SET_REPLACE_VALUE"));
 				}
@@ -449,11 +448,9 @@ namespace Wish.Quarezo.Native {
 					throw new NotSupportedException("Authored distance trace/active-range requires block collision adapter");
 				V3 distanceVector = V3.Mul(p.V[0] - c.CP(op["m_TransformStart"].I("m_nControlPoint", 0)), Inputs.Vector(op["m_vecComponentScale"], c, new V3(1f, 1f, 1f)));
 				float minimum = Inputs.Scalar(op["m_flInputMin"], c), maximum = Inputs.Scalar(op["m_flInputMax"], c, 128f);
-				float squared = V3.Dot(distanceVector, distanceVector);
-				// The comparison uses squared distances to avoid a square root. The ratio is
-				// therefore linear in squared distance, not in distance: with a range of 0..128, a
-				// distance of 64 gives 0.25.
-				float ratio = minimum == maximum ? squared < minimum * minimum ? 0 : 1 : Saturate((squared - minimum * minimum) / (maximum * maximum - minimum * minimum));
+				float distance = distanceVector.Length;
+				// The ratio is linear in distance: with a range of 0..128, a distance of 64 gives 0.5.
+				float ratio = minimum == maximum ? distance < minimum ? 0 : 1 : Saturate((distance - minimum) / (maximum - minimum));
 				int field = op.I("m_nFieldOutput", 3);
 				float outputMin = Inputs.Scalar(op["m_flOutputMin"], c), outputMax = Inputs.Scalar(op["m_flOutputMax"], c, 1f);
 				if (field == 7 || field == 16) { outputMin = Saturate(outputMin); outputMax = Saturate(outputMax); }
@@ -649,9 +646,9 @@ namespace Wish.Quarezo.Native {
 				var mapped = new float[3]; bool any = inverted.Length != 0f;
 				for (int axis = 0; axis < 3; axis++) {
 					float signal = absolute[axis] != 0f ? Math.Abs(noise[axis]) : noise[axis];
-					// When any axis has an inversion flag, inverted axes become 1 + signal and all
+					// When any axis has an inversion flag, inverted axes become 1 - signal and all
 					// the others become -signal.
-					if (any) signal = inverted[axis] != 0f ? 1f + signal : -signal;
+					if (any) signal = inverted[axis] != 0f ? 1f - signal : -signal;
 					float weight = absolute[axis] != 0f ? 1f : .5f;
 					mapped[axis] = signal * (max[axis] - min[axis]) * weight + min[axis] + (max[axis] - min[axis]) * (1f - weight);
 				}
@@ -695,7 +692,7 @@ namespace Wish.Quarezo.Native {
 				V3 degrees = V3.From(op["m_vecRotation"]) * (float)(Math.PI / 180.0);
 				V3 rotation;
 				if (op.B("m_bUseQuat", false)) {
-					Frame q = new Frame { Forward = frame.Direction(RotateEuler(new V3(1f, 0f, 0f), degrees.Y, degrees.Z, degrees.X)), Left = frame.Direction(RotateEuler(new V3(0f, 1f, 0f), degrees.Y, degrees.Z, degrees.X)), Up = frame.Direction(RotateEuler(new V3(0f, 0f, 1f), degrees.Y, degrees.Z, degrees.X)) };
+					Frame q = new Frame { Forward = frame.Direction(RotateEuler(new V3(1f, 0f, 0f), degrees.X, degrees.Y, degrees.Z)), Left = frame.Direction(RotateEuler(new V3(0f, 1f, 0f), degrees.X, degrees.Y, degrees.Z)), Up = frame.Direction(RotateEuler(new V3(0f, 0f, 1f), degrees.X, degrees.Y, degrees.Z)) };
 					rotation = Euler(q);
 				} else rotation = Euler(frame) + degrees;
 				if (op.B("m_bWriteNormal", false)) p.V[21] = RotateEuler(new V3(1f, 0f, 0f), rotation.X, rotation.Y, rotation.Z);
@@ -931,7 +928,7 @@ namespace Wish.Quarezo.Native {
 		public void Restart() {
 			Particles.Clear(); Events.Clear(); ParentEvents.Clear(); carry.Clear(); burstDone.Clear();
 			previousControlPoints.Clear(); previousControlFrames.Clear(); priorSpeedVelocity.Clear(); endcapValues.Clear();
-			pathStates.Clear(); remapCounts.Clear(); ropeBaseLengths.Clear(); bolts.Clear(); pinnedIds.Clear(); Context.CollectionRandom.Clear(); Context.Age = 0f;
+			pathStates.Clear(); remapCounts.Clear(); snapshotCursors.Clear(); ropeBaseLengths.Clear(); bolts.Clear(); pinnedIds.Clear(); Context.CollectionRandom.Clear(); Context.Age = 0f;
 			Context.Particle = null; Context.Initializing = false; started = false; orbitCount = 0; endcapStarted = -1f;
 			previousStep = 1f / 120f; Emitting = true; Endcap = false;
 		}
@@ -988,10 +985,10 @@ namespace Wish.Quarezo.Native {
 			if (initial >= 0f) ropeBaseLengths[op] = baseLength = initial;
 			else if (!ropeBaseLengths.TryGetValue(op, out baseLength) && Particles.Count > 0) {
 				baseLength = 0;
-				// The inferred length is the total initial chain length divided by the particle
-				// count, not by the number of links.
+				// The inferred length is the total initial chain length divided by the number of
+				// links.
 				for (int i = 1; i < Particles.Count; i++) baseLength += (Particles[i].InitialV[0] - Particles[i - 1].InitialV[0]).Length;
-				baseLength /= Particles.Count; ropeBaseLengths[op] = baseLength;
+				baseLength /= Math.Max(1, Particles.Count - 1); ropeBaseLengths[op] = baseLength;
 			}
 			float restLength = baseLength * Inputs.Scalar(op["m_flRestLength"], c, 1f), minimum = restLength * Inputs.Scalar(op["m_flMinDistance"], c, .9f), maximum = restLength * Inputs.Scalar(op["m_flMaxDistance"], c, 1.1f);
 			float adjustment = c.Step * op.F("m_flAdjustmentScale", 15f);
@@ -1026,9 +1023,9 @@ namespace Wish.Quarezo.Native {
 				if (hi < lo) throw new InvalidOperationException("Inverted native sequence range");
 				p.S[op.S("_class") == "C_INIT_RandomSequence" ? 9 : 13] = c.Random.Next(lo, hi + 1);
 				return true;
-			// Yaw is folded into 0..π and then shifted by π, which flips the particle by half a
+			// Yaw is folded into one turn and then shifted by π, which flips the particle by half a
 			// turn.
-			case "C_INIT_RandomYawFlip": if (c.Random.NextDouble() < op.F("m_flPercent", .5f)) p.S[12] = p.S[12] % (float)Math.PI + (float)Math.PI; return true;
+			case "C_INIT_RandomYawFlip": if (c.Random.NextDouble() < op.F("m_flPercent", .5f)) p.S[12] = p.S[12] % (2f * (float)Math.PI) + (float)Math.PI; return true;
 			default: return InitializeSnapshots(op);
 			}
 		}
@@ -1053,7 +1050,7 @@ namespace Wish.Quarezo.Native {
 				// When the window is shorter than one step, its end is extended to one step so the
 				// interpolation still runs at least once.
 				start=op.F("m_flStartTime");var end=op.F("m_flEndTime",1f);if(life>0&&end>start){float a=age/life,step=dt/life,realEnd=life*(end-start)<=dt?start+step:end;
-					if(a>=start&&a<=realEnd+step){float t=(a-start)/(end-start),bias=op.F("m_flBias",.5f);if(bias==0)bias=.5f;if(op.B("m_bEaseInAndOut",false))t=t*t*(3-2*t);else if(bias!=.5f)t=bias<=0?0:bias>=1?1:t/((1-t)*(1/bias-2)+1);float from=Inputs.Scalar(op["m_flStartScale"],c,1),to=Inputs.Scalar(op["m_flEndScale"],c,1);p.S[3]=p.InitialS[3]*Inputs.Clamp(from+(to-from)*t,Math.Min(from,to),Math.Max(from,to));}}return true;
+					if(a>=start&&a<=realEnd+step){float t=Saturate((a-start)/(end-start)),bias=op.F("m_flBias",.5f);if(bias==0)bias=.5f;if(op.B("m_bEaseInAndOut",false))t=t*t*(3-2*t);else if(bias!=.5f)t=bias<=0?0:bias>=1?1:t/((1-t)*(1/bias-2)+1);float from=Inputs.Scalar(op["m_flStartScale"],c,1),to=Inputs.Scalar(op["m_flEndScale"],c,1);p.S[3]=p.InitialS[3]*Inputs.Clamp(from+(to-from)*t,Math.Min(from,to),Math.Max(from,to));}}return true;
 			// Spin applies for at most the particle's age, so particles born during this step do
 			// not over-rotate.
 			case "C_OP_SpinUpdate": p.S[4]+=p.S[5]*Math.Min(dt,Math.Max(0,age));return true;
@@ -1385,9 +1382,7 @@ namespace Wish.Quarezo.Native {
 			int increment = skinned ? (int)op.F("m_flIncrement", 1f) : Math.Max(1, (int)Inputs.Scalar(op["m_nSnapShotIncrement"], Context, 1f));
 			// Double modulo keeps the index non-negative even for a negative cursor.
 			int index = (cursor % count + count) % count;
-			// Vector reads on non-skinned snapshots advance by 2 * increment - 1, which is 1 for
-			// the default increment.
-			snapshotCursors[op] = cursor + (!skinned && vector ? 2 * increment - 1 : increment);
+			snapshotCursors[op] = cursor + increment;
 			return op.B("m_bReverse", false) ? count - 1 - index : index;
 		}
 
@@ -1414,7 +1409,7 @@ namespace Wish.Quarezo.Native {
 				if (op.B("m_bSetNormal", false)) {
 					p.V[21] = op.B("m_bRigid", false) ? V3.From(point["normal"]) : result.Normal;
 					float speed = RandomBetween(op.F("m_flMinNormalVelocity"), op.F("m_flMaxNormalVelocity"));
-					p.V[2] += p.V[21] * (op.B("m_bIgnoreDt", false) ? speed : speed * previousStep);
+					p.V[2] -= p.V[21] * (op.B("m_bIgnoreDt", false) ? speed : speed * previousStep);
 				}
 				// Only position, normal, radius, alpha and UV columns exist in snapshot rows, so
 				// copying other columns is rejected.

@@ -50,7 +50,7 @@ namespace RoR2
         public float Networkshield { set => shield = value; }
         public bool alive => health > 0f;
         public float fullHealth => body ? body.maxHealth : 0f;
-        public float combinedHealth => health + shield;
+        public float combinedHealth => health + shield + barrier;
 
         CharacterBody body => GetComponent<CharacterBody>();
         readonly List<IOnIncomingDamageServerReceiver> receivers = new List<IOnIncomingDamageServerReceiver>();
