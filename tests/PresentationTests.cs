@@ -26,20 +26,7 @@ public class PresentationTests
     static float Turn(Quaternion q) => (float)(2 * Math.Acos(Math.Min(1, Math.Abs(q.w))) * 180 / Math.PI);
     static Transform Find(Component root, string name) => root.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 
-    static Data D(object v) => v switch
-    {
-        Data d => d,
-        string s => new Data(s),
-        bool b => new Data(b),
-        object[] list => new Data(list.Select(D).ToList()),
-        _ => new Data(Convert.ToDouble(v)),
-    };
-    static Data Map(params object[] kv)
-    {
-        var map = new Dictionary<string, Data>();
-        for (int i = 0; i < kv.Length; i += 2) map.Add((string)kv[i], D(kv[i + 1]));
-        return new Data(map);
-    }
+    static Data Map(params object[] kv) => World.Map(kv);
 
     [Fact]
     public void DebugHudShowsTheStateOnlyWhenSwitchedOn()
