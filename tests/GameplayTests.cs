@@ -221,7 +221,7 @@ public class GameplayTests
     }
 
     [Fact]
-    public void NoReanimationWhileInvincibleOnNonLethalOrOnAHitNotLethalAfterArmorAndBarrier()
+    public void ReanimationOnlyOnAHitLethalAfterArmorAndBarrierAndNeverWhileInvincibleOrOnNonLethal()
     {
         CharacterBody q = Fresh();
         HealthComponent health = q.healthComponent;
@@ -240,6 +240,12 @@ public class GameplayTests
         Assert.Equal(100f - (170f / 1.2f - 50f), Hp(q), 2);
         Assert.False(q.HasBuff(QuarezoPlugin.Reanimating));
         Assert.Equal(0f, Memory.reviveReadyAt);
+        // 200 is 166.7 after armor: over 100 health + 50 barrier, so it reanimates.
+        health.Networkhealth = 100f;
+        health.barrier = 50f;
+        Do("hurt 200");
+        Assert.True(q.HasBuff(QuarezoPlugin.Reanimating));
+        Assert.Equal((100f, 50f), (Hp(q), health.barrier));
     }
 
     [Fact]
