@@ -1370,7 +1370,7 @@ namespace Wish.Quarezo.Native {
 			return snapshot;
 		}
 
-		int SnapshotIndex(Data op, int count, bool skinned, bool vector = true) {
+		int SnapshotIndex(Data op, int count, bool skinned) {
 			if (op.B("m_bRandom", false)) return Context.Random.Next(count);
 			// A direct index is cast through uint, so negative values wrap before the modulo.
 			if (skinned && op.S("m_nIndexType") == "SNAPSHOT_INDEX_DIRECT") return (int)((uint)(int)Inputs.Scalar(op["m_flReadIndex"], Context) % (uint)count);
@@ -1399,7 +1399,7 @@ namespace Wish.Quarezo.Native {
 			switch (op.S("_class")) {
 			case "C_INIT_InitSkinnedPositionFromCPSnapshot": {
 				Data snapshot = Snapshot(op, "m_nSnapshotControlPointNumber", 1);
-				Data point = snapshot["points"][SnapshotIndex(op, snapshot["points"].Count, true, true)];
+				Data point = snapshot["points"][SnapshotIndex(op, snapshot["points"].Count, true)];
 				if (c.SkinPoint == null) throw new InvalidOperationException(Resource + ": animated source model is not bound");
 				SkinResult result = c.SkinPoint(point);
 				p.SkinPoint = point; p.LastSkinPosition = result.Position; p.HasSkinPosition = true;
@@ -1420,7 +1420,7 @@ namespace Wish.Quarezo.Native {
 				Data snapshot = Snapshot(op, "m_nControlPointNumber", 0);
 				int write = op.I("m_nAttributeToWrite", 0), read = op.I("m_nAttributeToRead", write);
 				bool vector = write == 0 || write == 2 || write == 6 || write == 15 || write == 17 || write == 21 || write == 30 || write == 32;
-				Data point = snapshot["points"][SnapshotIndex(op, snapshot["points"].Count, false, vector)];
+				Data point = snapshot["points"][SnapshotIndex(op, snapshot["points"].Count, false)];
 				if (vector) {
 					V3 value = SnapshotVector(point, read);
 					int local = op.I("m_nLocalSpaceCP", 0);
