@@ -36,13 +36,13 @@ namespace Wish.Quarezo
                 if (magic != "VICMOT01") throw new InvalidDataException("Invalid Quarezo motion file.");
                 int boneCount = reader.ReadInt32();
                 if (boneCount < 1 || boneCount > 2048) throw new InvalidDataException("Invalid bone count.");
-                // Bones is replaced before the clips are checked, so a failed load can leave new
-                // bones set beside cleared or partial clips.
-                Bones = new string[boneCount];
-                for (int i = 0; i < boneCount; i++) Bones[i] = reader.ReadString();
+                // Bones and clips are read aside and replace the shared state only once the whole
+                // file is valid, so a failed load leaves the previous load in place.
+                string[] bones = new string[boneCount];
+                for (int i = 0; i < boneCount; i++) bones[i] = reader.ReadString();
                 int clipCount = reader.ReadInt32();
                 if (clipCount < 1 || clipCount > 512) throw new InvalidDataException("Invalid clip count.");
-                Clips.Clear();
+                Dictionary<string, QuarezoMotionClip> clips = new Dictionary<string, QuarezoMotionClip>();
                 for (int c = 0; c < clipCount; c++)
                 {
                     QuarezoMotionClip clip = new QuarezoMotionClip
@@ -61,13 +61,16 @@ namespace Wish.Quarezo
                     if (bytes.Length != clip.Values.Length * sizeof(float)) throw new EndOfStreamException();
                     Buffer.BlockCopy(bytes, 0, clip.Values, 0, bytes.Length);
                     // A repeated clip name makes Add throw, which fails the whole load.
-                    Clips.Add(clip.Name, clip);
+                    clips.Add(clip.Name, clip);
                 }
                 // These clips must exist in the file, otherwise the load fails with a request for
                 // the full package.
                 string[] required = { "reload_idle", "reload_run", "ability_jumpstart_no_path", "weapon_stand_idle", "weapon_run_n", "out_of_combat_run_n" };
                 foreach (string name in required)
-                    if (!Clips.ContainsKey(name)) throw new InvalidDataException("Quarezo requires the updated quarezo_motion.bin; replace the complete mod package.");
+                    if (!clips.ContainsKey(name)) throw new InvalidDataException("Quarezo requires the updated quarezo_motion.bin; replace the complete mod package.");
+                Bones = bones;
+                Clips.Clear();
+                foreach (KeyValuePair<string, QuarezoMotionClip> pair in clips) Clips.Add(pair.Key, pair.Value);
             }
         }
     }

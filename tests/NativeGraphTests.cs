@@ -1,5 +1,5 @@
-// Issue 9 mends in the particle port: repeated child triggers, the random active control point and
-// the reversed particle number, run through small hand-written graphs.
+// Mends in the particle port: repeated child triggers, the random active control point, the
+// reversed particle number and single-key curves, run through small hand-written graphs.
 using System.Linq;
 using Wish.Quarezo.Native;
 using Xunit;
@@ -35,5 +35,13 @@ public class NativeGraphTests
                 "m_InputValue", Map("m_nType", "PF_TYPE_PARTICLE_NUMBER", "m_bReverseOrder", true)) }), 3);
         numbers.Step(0.1f, new V3(0, 0, 0));
         Assert.Equal(new[] { 9f, 8f, 7f, 6f, 5f, 4f, 3f, 2f, 1f, 0f }, numbers.Particles.Select(p => p.S[3]));
+
+        // A curve of a single key gives that key's value, clamped to the Y domain.
+        var curve = new Simulation("c", Map("m_Emitters", new object[] { Map("_class", "C_OP_InstantaneousEmitter", "m_nParticlesToEmit", 1) },
+            "m_Operators", new object[] { Map("_class", "C_OP_SetFloat", "m_nOutputField", 3, "m_InputValue", Map("m_nType", "PF_TYPE_COLLECTION_AGE",
+                "m_nMapType", "PF_MAP_TYPE_CURVE", "m_Curve", Map("m_vDomainMins", new object[] { 0, 0 }, "m_vDomainMaxs", new object[] { 1, 2 },
+                    "m_spline", new object[] { Map("x", .5, "y", 5) }, "m_tangents", new object[] { Map() }))) }), 3);
+        curve.Step(0.1f, new V3(0, 0, 0));
+        Assert.Equal(2f, curve.Particles[0].S[3]);
     }
 }

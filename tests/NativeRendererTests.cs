@@ -1,5 +1,5 @@
-// Issue 9 mends in the native renderer: rope texture V offset, projected box axes in owner space and
-// screen-Z aligned cards, drawn through the stand-in's recorded calls.
+// Mends in the native renderer: rope texture V offset, projected box axes in owner space and
+// screen-Z aligned cards, drawn through the stand-in's recorded calls, and sheet frame sampling.
 using System.Linq;
 using UnityEngine;
 using Wish.Quarezo;
@@ -57,5 +57,14 @@ public class NativeRendererTests
             Object.DestroyImmediate(owner);
             Object.DestroyImmediate(camera.gameObject);
         }
+    }
+
+    [Fact]
+    public void ALoopingSheetsZeroLengthLastFrameCatchesTimePastTheOthers()
+    {
+        Data first = World.Map("display_time", 1), last = World.Map("display_time", 0);
+        var sheet = new NativeSheet(World.Map("sequences", new object[] { World.Map("id", 0, "total_time", 2, "frames", new object[] { first, last }) }));
+        SheetSample sample = sheet.Sample(0, 1.5f);
+        Assert.Equal((last, first), (sample.Frame, sample.NextFrame));
     }
 }

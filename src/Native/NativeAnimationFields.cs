@@ -49,7 +49,8 @@ public sealed class Curve {
         }
     }
     public float Evaluate(float value) {
-        if (x.Length < 2) return 0f;
+        // A single key is a constant curve, still clamped to the Y domain.
+        if (x.Length < 2) return x.Length == 0 ? 0f : Inputs.Clamp(y[0], lo, hi);
         // Wraps value into [0, period), e.g. 2.5 with period 1 becomes 0.5.
         if (loop && period != 0f) value = (value / period - (float)Math.Floor(value / period)) * period;
         int b = 1;

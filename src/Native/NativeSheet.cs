@@ -23,9 +23,9 @@ namespace Wish.Quarezo.Native
             for(int i=0;i<frames.Count;i++)
             {
                 float d=frames[i].F("display_time",0);if(d<0)throw new InvalidOperationException("Invalid frame duration");
-                // Zero-length frames are skipped, except that a clamped sequence at or past its
-                // end returns the last frame.
-                if(d==0){if(i==frames.Count-1&&s.B("clamp",false)&&time>=duration)return new SheetSample{Frame=frames[i],NextFrame=frames[i],Sequence=s,Blend=0};continue;}
+                // Zero-length frames are skipped, except the last one, which catches time past the
+                // earlier frames and blends toward frame 0, or toward itself when clamped.
+                if(d==0){if(i==frames.Count-1)return new SheetSample{Frame=frames[i],NextFrame=frames[s.B("clamp",false)?i:0],Sequence=s,Blend=0};continue;}
                 // The last frame also catches time that lands past the sum of the frame lengths.
                 if(time<start+d||i==frames.Count-1)
                 {

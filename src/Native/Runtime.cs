@@ -39,14 +39,14 @@ namespace Wish.Quarezo.Native {
             }
             if (!SystemInfo.SupportsTextureFormat(format)) throw new NotSupportedException("The graphics device does not support original texture compression " + format);
             // The mip count comes from the baked definition, and the raw data length is checked
-            // against gpu_bytes before loading. The last constructor argument marks non-colour
-            // textures as linear.
+            // against gpu_bytes before the texture is created. The last constructor argument marks
+            // non-colour textures as linear.
+            byte[] data = File.ReadAllBytes(Path.Combine(directory, definition.S("gpu_file", "")));
+            if (data.Length != definition.I("gpu_bytes", 0)) throw new InvalidDataException("Original GPU mip chain length mismatch: " + resource);
             texture = new Texture2D(definition.I("width", 0), definition.I("height", 0), format, definition.I("mip_count", 1), !color);
             texture.name = resource;
             texture.wrapMode = TextureWrapMode.Repeat;
             texture.filterMode = FilterMode.Trilinear;
-            byte[] data = File.ReadAllBytes(Path.Combine(directory, definition.S("gpu_file", "")));
-            if (data.Length != definition.I("gpu_bytes", 0)) throw new InvalidDataException("Original GPU mip chain length mismatch: " + resource);
             texture.LoadRawTextureData(data);
             // Apply with makeNoLongerReadable frees the CPU copy. The texture cannot be read or
             // changed from script after this.
@@ -82,54 +82,57 @@ namespace Wish.Quarezo.Native {
             if (shader == null || !shader.isSupported) throw new InvalidOperationException("NativeSpritecard shader must be compiled by Unity before use");
             definition = renderer;
             material = new Material(shader) { name = "Original " + renderer.S("_class", "") };
-            output = Index(outputs, renderer.S("m_nOutputBlendMode", "PARTICLE_OUTPUT_BLEND_MODE_ALPHA"), "PARTICLE_OUTPUT_BLEND_MODE_");
-            // MOD2X (5) uses DstColor/SrcColor, LIGHTEN (6) uses One/One with Max, and all other
-            // modes use premultiplied One/OneMinusSrcAlpha.
-            material.SetFloat("_SrcBlend", output == 5 ? (float)BlendMode.DstColor : (float)BlendMode.One);
-            material.SetFloat("_DstBlend", output == 5 ? (float)BlendMode.SrcColor : output == 6 ? (float)BlendMode.One : (float)BlendMode.OneMinusSrcAlpha);
-            material.SetFloat("_BlendOp", output == 6 ? (float)BlendOp.Max : (float)BlendOp.Add);
-            material.SetFloat("_ZTest", renderer.B("m_bDisableZBuffering", false) ? (float)CompareFunction.Always : renderer.B("m_bReverseZBuffering", false) ? (float)CompareFunction.Greater : (float)CompareFunction.LessEqual);
-            // Screen-space drawing ignores the z-buffer settings above and draws in the overlay
-            // queue (4000).
-            if (screenSpace) {
-                material.SetFloat("_ZTest", (float)CompareFunction.Always);
-                material.SetFloat("_ScreenSpace", 1f);
-                material.renderQueue = 4000;
-            }
-            foreach (Data layer in renderer["m_vecTexturesInput"].Items) {
-                if (!Simulation.Enabled(layer)) continue;
-                // The material arrays hold five slots. A sixth enabled layer throws rather than
-                // being dropped.
-                if (layers.Count == 5) throw new NotSupportedException("More than five original spritecard color layers");
-                int slot = layers.Count;
-                Data controls = layer["m_TextureControls"];
-                int effect = Effect(layer.S("m_nTextureType", "SPRITECARD_TEXTURE_DEFAULT"));
-                Texture2D texture;
-                NativeSheet sheet = null;
-                if (layer.B("m_bReplaceTextureWithGradient", false)) {
-                    texture = new Texture2D(64, 1, TextureFormat.RGBA32, false, false) { name = "Original spritecard gradient", filterMode = FilterMode.Bilinear, wrapMode = controls.B("m_bClampUVs", false) ? TextureWrapMode.Clamp : TextureWrapMode.Repeat };
-                    Color[] pixels = new Color[64];
-                    for (int i = 0; i < 64; i++) { V3 color = Inputs.Gradient(layer["m_Gradient"], i / 64f); pixels[i] = new Color(color.X, color.Y, color.Z, 1f); }
-                    texture.SetPixels(pixels); texture.Apply(false, true); generated.Add(texture);
-                } else {
-                    string resource = layer.S("m_hTexture", "");
-                    // A layer with no texture is skipped without taking a slot, so slot numbers
-                    // count only the layers that are kept.
-                    if (resource.Length == 0) continue;
-                    texture = textures.Get(resource);
-                    Data map = textures.Sheet(resource);
-                    if (map.Value != null) { sheet = new NativeSheet(map); hasSheet[slot] = 1f; anySheet = true; }
+            // A failed construction releases what it made so far, since no instance is left to dispose.
+            try {
+                output = Index(outputs, renderer.S("m_nOutputBlendMode", "PARTICLE_OUTPUT_BLEND_MODE_ALPHA"), "PARTICLE_OUTPUT_BLEND_MODE_");
+                // MOD2X (5) uses DstColor/SrcColor, LIGHTEN (6) uses One/One with Max, and all other
+                // modes use premultiplied One/OneMinusSrcAlpha.
+                material.SetFloat("_SrcBlend", output == 5 ? (float)BlendMode.DstColor : (float)BlendMode.One);
+                material.SetFloat("_DstBlend", output == 5 ? (float)BlendMode.SrcColor : output == 6 ? (float)BlendMode.One : (float)BlendMode.OneMinusSrcAlpha);
+                material.SetFloat("_BlendOp", output == 6 ? (float)BlendOp.Max : (float)BlendOp.Add);
+                material.SetFloat("_ZTest", renderer.B("m_bDisableZBuffering", false) ? (float)CompareFunction.Always : renderer.B("m_bReverseZBuffering", false) ? (float)CompareFunction.Greater : (float)CompareFunction.LessEqual);
+                // Screen-space drawing ignores the z-buffer settings above and draws in the overlay
+                // queue (4000).
+                if (screenSpace) {
+                    material.SetFloat("_ZTest", (float)CompareFunction.Always);
+                    material.SetFloat("_ScreenSpace", 1f);
+                    material.renderQueue = 4000;
                 }
-                modes[slot] = new Vector4(effect, Index(channels, layer.S("m_nTextureChannels", "SPRITECARD_TEXTURE_CHANNEL_MIX_RGBA"), "SPRITECARD_TEXTURE_CHANNEL_MIX_"), Index(blends, layer.S("m_nTextureBlendMode", "SPRITECARD_TEXTURE_BLEND_MULTIPLY"), "SPRITECARD_TEXTURE_BLEND_"), controls.B("m_bClampUVs", false) ? 1f : 0f);
-                texelSizes[slot] = new Vector4(1f / texture.width, 1f / texture.height, texture.width, texture.height);
-                material.SetTexture("_Layer" + slot, texture);
-                layers.Add(layer); sheets.Add(sheet);
-            }
-            if (layers.Count == 0) throw new InvalidOperationException("Original renderer has no baked color layers");
-            material.SetFloat("_LayerCount", layers.Count);
-            material.SetFloat("_OutputMode", output);
-            material.SetFloat("_UnsignedBlendAlpha", 1f);
-            material.SetFloat("_ClampLayers", 1f);
+                foreach (Data layer in renderer["m_vecTexturesInput"].Items) {
+                    if (!Simulation.Enabled(layer)) continue;
+                    // The material arrays hold five slots. A sixth enabled layer throws rather than
+                    // being dropped.
+                    if (layers.Count == 5) throw new NotSupportedException("More than five original spritecard color layers");
+                    int slot = layers.Count;
+                    Data controls = layer["m_TextureControls"];
+                    int effect = Effect(layer.S("m_nTextureType", "SPRITECARD_TEXTURE_DEFAULT"));
+                    Texture2D texture;
+                    NativeSheet sheet = null;
+                    if (layer.B("m_bReplaceTextureWithGradient", false)) {
+                        texture = new Texture2D(64, 1, TextureFormat.RGBA32, false, false) { name = "Original spritecard gradient", filterMode = FilterMode.Bilinear, wrapMode = controls.B("m_bClampUVs", false) ? TextureWrapMode.Clamp : TextureWrapMode.Repeat };
+                        Color[] pixels = new Color[64];
+                        for (int i = 0; i < 64; i++) { V3 color = Inputs.Gradient(layer["m_Gradient"], i / 64f); pixels[i] = new Color(color.X, color.Y, color.Z, 1f); }
+                        texture.SetPixels(pixels); texture.Apply(false, true); generated.Add(texture);
+                    } else {
+                        string resource = layer.S("m_hTexture", "");
+                        // A layer with no texture is skipped without taking a slot, so slot numbers
+                        // count only the layers that are kept.
+                        if (resource.Length == 0) continue;
+                        texture = textures.Get(resource);
+                        Data map = textures.Sheet(resource);
+                        if (map.Value != null) { sheet = new NativeSheet(map); hasSheet[slot] = 1f; anySheet = true; }
+                    }
+                    modes[slot] = new Vector4(effect, Index(channels, layer.S("m_nTextureChannels", "SPRITECARD_TEXTURE_CHANNEL_MIX_RGBA"), "SPRITECARD_TEXTURE_CHANNEL_MIX_"), Index(blends, layer.S("m_nTextureBlendMode", "SPRITECARD_TEXTURE_BLEND_MULTIPLY"), "SPRITECARD_TEXTURE_BLEND_"), controls.B("m_bClampUVs", false) ? 1f : 0f);
+                    texelSizes[slot] = new Vector4(1f / texture.width, 1f / texture.height, texture.width, texture.height);
+                    material.SetTexture("_Layer" + slot, texture);
+                    layers.Add(layer); sheets.Add(sheet);
+                }
+                if (layers.Count == 0) throw new InvalidOperationException("Original renderer has no baked color layers");
+                material.SetFloat("_LayerCount", layers.Count);
+                material.SetFloat("_OutputMode", output);
+                material.SetFloat("_UnsignedBlendAlpha", 1f);
+                material.SetFloat("_ClampLayers", 1f);
+            } catch { Dispose(); throw; }
         }
 
         private static int Index(string[] values, string value, string prefix) {
